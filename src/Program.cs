@@ -403,11 +403,15 @@ namespace MelmeTra
             }
             catch
             {
-                // Restoring happens only if targetDir does not exist. If CopyDirectory had already
-                // created it, the backup stays under its timestamped name.
-                if (backedUp && Directory.Exists(backupDir) && !Directory.Exists(targetDir))
+                // The new or half-copied folder is dropped so the backup can take its place again.
+                if (backedUp && Directory.Exists(backupDir))
                 {
-                    try { Directory.Move(backupDir, targetDir); } catch { }
+                    try
+                    {
+                        if (Directory.Exists(targetDir)) Directory.Delete(targetDir, true);
+                        Directory.Move(backupDir, targetDir);
+                    }
+                    catch { }
                 }
                 // The original exception is rethrown unchanged, so silent mode prints its message.
                 throw;

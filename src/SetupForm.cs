@@ -392,7 +392,7 @@ namespace MelmeTra
             try
             {
                 InstallerCore.Uninstall((pct, msg) => SetStatus(pct, msg));
-                SetStatus(100, "已卸载玄枢·智能刀模，请重启 Illustrator 生效。");
+                SetStatus(100, "已卸载tellanix·智能刀模，请重启 Illustrator 生效。");
                 MessageBox.Show(this, "卸载完成。", "tellanix·智能刀模", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
