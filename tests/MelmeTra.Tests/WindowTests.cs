@@ -31,10 +31,10 @@ namespace MelmeTra.Tests
             return (T)typeof(SetupForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
-        private static string ListIllustrator(string version)
+        private static string ListIllustrator()
         {
             string appPath = Sandbox.NewFolder();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Adobe\Illustrator\" + version))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Adobe\Illustrator\28.0"))
                 key.SetValue("ApplicationPath", appPath);
             return Path.Combine(appPath, "Support Files", "Contents", "Windows", "Illustrator.exe");
         }
@@ -63,7 +63,7 @@ namespace MelmeTra.Tests
         [Fact]
         public void WindowInstallsWithProgressAndAsksToRetryWhileIllustratorRuns()
         {
-            ListIllustrator("28.0");
+            ListIllustrator();
             using (var form = new SetupForm(false))
             {
                 form.Show();
@@ -126,7 +126,7 @@ namespace MelmeTra.Tests
         [Fact]
         public void LaunchButtonStartsTheIllustratorFoundInTheRegistry()
         {
-            string exe = ListIllustrator("28.0");
+            string exe = ListIllustrator();
             Sandbox.WriteScript(exe);
             using (var form = new SetupForm(false))
             {
@@ -159,16 +159,17 @@ namespace MelmeTra.Tests
         [Fact]
         public void DetectionDeduplicatesTheRegistryViewsThenScansTheProgramFilesFolders()
         {
-            ListIllustrator("28.0");
+            const string found = @"C:\Program Files\Adobe/Adobe Illustrator 2025/Support Files/Contents/Windows/Illustrator.exe";
+            ListIllustrator();
             IllustratorInfo info = null;
-            string exe = InCurrentDirectory(@"C:\Program Files\Adobe/Adobe Illustrator 2025/Support Files/Contents/Windows/Illustrator.exe", path =>
+            InCurrentDirectory(found, path =>
             {
                 Sandbox.WriteScript(path);
                 info = InstallerCore.DetectIllustrator();
             });
 
             Assert.Equal(new[] { "28.0", "Adobe Illustrator 2025" }, info.Versions);
-            Assert.EndsWith(@"C:\Program Files\Adobe/Adobe Illustrator 2025/Support Files/Contents/Windows/Illustrator.exe", info.ExecutablePath);
+            Assert.EndsWith(found, info.ExecutablePath);
         }
 
         [Fact]
