@@ -59,7 +59,7 @@ namespace MelmeTra.Tests
             Assert.True(File.Exists(Path.Combine(ExtensionDir, "index.html")));
             Assert.Contains("3.2.15", File.ReadAllText(Path.Combine(ExtensionDir, "CSXS", "manifest.xml")));
             Assert.True(File.Exists(Path.Combine(MaintDir, "MelmeTra.exe")));
-            Assert.Contains("--uninstall /S", Registry(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Program.BundleId));
+            Assert.Contains("--uninstall /S", Registry(InstallerCore.GetUninstallRegPath()));
             Assert.Null(Registry(@"Software\Adobe\CSXS.5"));
             Assert.Contains("PlayerDebugMode", Registry(@"Software\Adobe\CSXS.6"));
             Assert.Contains("PlayerDebugMode", Registry(@"Software\Adobe\CSXS.18"));
@@ -122,7 +122,7 @@ namespace MelmeTra.Tests
             Assert.False(Directory.Exists(ExtensionDir));
             Assert.False(Directory.Exists(ownCache));
             Assert.True(Directory.Exists(otherCache));
-            Assert.Null(Registry(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Program.BundleId));
+            Assert.Null(Registry(InstallerCore.GetUninstallRegPath()));
         }
     }
 }
