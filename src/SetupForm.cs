@@ -368,13 +368,15 @@ namespace MelmeTra
                     (pct, msg) => SetStatus(pct, msg),
                     () => MessageBox.Show(this, "检测到 Adobe Illustrator 正在运行。\r\n请先保存设计稿并完全退出 Illustrator，然后点击「重试」。", "tellanix·智能刀模", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Retry
                 );
-                // Uninstall is re-enabled only after a successful install.
+                // Uninstall is re-enabled after a successful install; a failed one checks below.
                 btnUninstall.Enabled = true;
                 SetStatus(100, "安装成功！请重启 Illustrator：窗口 → 扩展功能（旧版）→ tellanix·智能刀模。");
                 MessageBox.Show(this, "安装完成！\r\n\r\n请打开 Adobe Illustrator：\r\n菜单栏「窗口 → 扩展功能（旧版）→ tellanix·智能刀模」即可使用。", "tellanix·智能刀模", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
+                // After a failed install, uninstall follows whatever install state is detected now.
+                btnUninstall.Enabled = InstallerCore.IsAlreadyInstalled();
                 SetStatus(0, "安装未完成：" + ex.Message);
                 MessageBox.Show(this, ex.Message, "tellanix·智能刀模", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
