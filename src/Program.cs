@@ -288,7 +288,7 @@ namespace MelmeTra
                 if (!Directory.Exists(temp)) return;
                 // The pattern matches only this bundle's cache folders, so other extensions'
                 // caches are kept.
-                foreach (string item in Directory.GetDirectories(temp, "ILST_*_store.pelravan.dieline*"))
+                foreach (string item in Directory.GetDirectories(temp, "ILST_*_" + Program.BundleId + "*"))
                 {
                     try { Directory.Delete(item, true); } catch { }
                 }

@@ -84,7 +84,7 @@ namespace MelmeTra
             // Sizes are already scaled by hand through D(), so WinForms autoscaling stays off to
             // avoid scaling them twice.
             AutoScaleMode = AutoScaleMode.None;
-            Text = "tellanix·智能刀模 v3.2.15 · 安装向导";
+            Text = Program.ProductName + " v" + Program.Version + " · 安装向导";
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -154,7 +154,7 @@ namespace MelmeTra
 
             var title = new Label
             {
-                Text = "tellanix·智能刀模  v3.2.15",
+                Text = Program.ProductName + "  v" + Program.Version,
                 AutoSize = true,
                 MaximumSize = new Size(contentWidth, 0),
                 Font = new Font("Microsoft YaHei UI", 14f, FontStyle.Bold),
@@ -279,7 +279,7 @@ namespace MelmeTra
             {
                 try
                 {
-                    Process.Start("https://vendor.example/app/download.html");
+                    Process.Start(Program.WebsiteUrl);
                 }
                 catch
                 {
@@ -299,7 +299,7 @@ namespace MelmeTra
                 // window.
                 Shown += (s, e) =>
                 {
-                    if (MessageBox.Show(this, "确定要卸载「tellanix·智能刀模」吗？\r\n请确认已退出 Adobe Illustrator。", "tellanix·智能刀模", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                    if (MessageBox.Show(this, "确定要卸载「tellanix·智能刀模」吗？\r\n请确认已退出 Adobe Illustrator。", Program.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
                         RunUninstall();
                     }
@@ -366,19 +366,19 @@ namespace MelmeTra
                 // The second callback returns true only when the user picks Retry in the dialog.
                 InstallerCore.Install(
                     (pct, msg) => SetStatus(pct, msg),
-                    () => MessageBox.Show(this, "检测到 Adobe Illustrator 正在运行。\r\n请先保存设计稿并完全退出 Illustrator，然后点击「重试」。", "tellanix·智能刀模", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Retry
+                    () => MessageBox.Show(this, "检测到 Adobe Illustrator 正在运行。\r\n请先保存设计稿并完全退出 Illustrator，然后点击「重试」。", Program.ProductName, MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) == DialogResult.Retry
                 );
                 // Uninstall is re-enabled after a successful install; a failed one checks below.
                 btnUninstall.Enabled = true;
                 SetStatus(100, "安装成功！请重启 Illustrator：窗口 → 扩展功能（旧版）→ tellanix·智能刀模。");
-                MessageBox.Show(this, "安装完成！\r\n\r\n请打开 Adobe Illustrator：\r\n菜单栏「窗口 → 扩展功能（旧版）→ tellanix·智能刀模」即可使用。", "tellanix·智能刀模", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, "安装完成！\r\n\r\n请打开 Adobe Illustrator：\r\n菜单栏「窗口 → 扩展功能（旧版）→ tellanix·智能刀模」即可使用。", Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
                 // After a failed install, uninstall follows whatever install state is detected now.
                 btnUninstall.Enabled = InstallerCore.IsAlreadyInstalled();
                 SetStatus(0, "安装未完成：" + ex.Message);
-                MessageBox.Show(this, ex.Message, "tellanix·智能刀模", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, ex.Message, Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {
@@ -395,7 +395,7 @@ namespace MelmeTra
             {
                 InstallerCore.Uninstall((pct, msg) => SetStatus(pct, msg));
                 SetStatus(100, "已卸载tellanix·智能刀模，请重启 Illustrator 生效。");
-                MessageBox.Show(this, "卸载完成。", "tellanix·智能刀模", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, "卸载完成。", Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
@@ -403,7 +403,7 @@ namespace MelmeTra
                 // now.
                 btnUninstall.Enabled = InstallerCore.IsAlreadyInstalled();
                 SetStatus(0, "卸载未完成：" + ex.Message);
-                MessageBox.Show(this, ex.Message, "tellanix·智能刀模", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, ex.Message, Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {
