@@ -175,7 +175,7 @@ namespace MelmeTra
             header.Controls.Add(headerLayout);
 
             // With no detected versions, a fallback message is shown instead of an empty list.
-            var verText = aiInfo.Versions.Count > 0 ? string.Join("、", aiInfo.Versions.ToArray()) : "未检测到已安装目录（仍会预先部署到通用 CEP 扩展目录）";
+            var verText = aiInfo.Versions.Count > 0 ? string.Join("、", aiInfo.Versions) : "未检测到已安装目录（仍会预先部署到通用 CEP 扩展目录）";
             var installedStatus = InstallerCore.IsAlreadyInstalled() ? "当前本机状态：已安装（再次安装将平滑覆盖升级）" : "当前本机状态：尚未安装";
 
             lblEnv = new Label
